@@ -99,8 +99,7 @@ namespace AutoUpdate
                     }
                     httpResponse.Close();
                 }
-                fileSaveLocation = fileSaveLocation.ToLower();
-                if(fileSaveLocation.EndsWith(".zip") && _UnZip(fileSaveLocation,fileDir +@"\"))
+                if(fileSaveLocation.ToLower().EndsWith(".zip") && _UnZip(fileSaveLocation,fileDir +@"\"))
                 {
                     DeleteFile(fileSaveLocation);
                     if(System.Globalization.CultureInfo.InstalledUICulture.Name == "zh-CN")
@@ -260,8 +259,8 @@ namespace AutoUpdate
         {
             try
             {
-                DownThread.Abort();
-                e.Cancel = true;
+                if(DownThread != Thread.CurrentThread)
+                    DownThread.Abort();
                 base.OnClosing(e);
             }catch
             {
