@@ -66,7 +66,7 @@ namespace AutoUpdate.Tests
             Assert.False(File.Exists(Path.Combine(dir, "Release90-1.zip")));
             Run("xdotool", "key Return", null);
             Assert.True(updater.WaitForExit(30000));
-            Assert.True(File.Exists(Path.Combine(dir, "EmailRobot.exe.started")));
+            Assert.True(WaitForFile(Path.Combine(dir, "EmailRobot.exe.started")));
             Assert.False(File.Exists(Path.Combine(dir, "Emaillens.exe.started")));
         }
 
@@ -78,7 +78,7 @@ namespace AutoUpdate.Tests
             Assert.True(WaitForWindow("OK"));
             Run("xdotool", "key Return", null);
             Assert.True(updater.WaitForExit(30000));
-            Assert.True(File.Exists(Path.Combine(dir, "Emaillens.exe.started")));
+            Assert.True(WaitForFile(Path.Combine(dir, "Emaillens.exe.started")));
         }
 
         [Fact]
@@ -154,15 +154,29 @@ namespace AutoUpdate.Tests
             return process;
         }
 
+        // 一个进程等待窗口: 更新程序列出进程时, 其间结束的进程使它失败
         private static bool WaitForWindow(string name)
         {
-            for(int i = 0;i < 60;i++)
+            ProcessStartInfo info = new ProcessStartInfo("xdotool", "search --sync --name ^" + name + "$");
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using(Process search = Process.Start(info))
             {
-                if(Run("xdotool", "search --name ^" + name + "$", null) == 0)
+                if(search.WaitForExit(30000))
                     return true;
+                search.Kill();
+                return false;
+            }
+        }
+
+        // 更新程序退出时, 它启动的主程序可能尚未留下标记
+        private static bool WaitForFile(string path)
+        {
+            for(int i = 0;i < 20 && !File.Exists(path);i++)
+            {
                 Thread.Sleep(500);
             }
-            return false;
+            return File.Exists(path);
         }
 
         // 如用户关闭窗口: 向窗口 Update 发送 WM_DELETE_WINDOW
