@@ -36,9 +36,15 @@ namespace AutoUpdate
             Process[] plist = System.Diagnostics.Process.GetProcesses();
             for(int i = 0;i < plist.Length;i++)
             {
-                if(plist[i].ProcessName == "EmailRobot" || plist[i].ProcessName == "Emaillens")
+                try
                 {
-                    plist[i].Kill();
+                    if(plist[i].ProcessName == "EmailRobot" || plist[i].ProcessName == "Emaillens")
+                    {
+                        plist[i].Kill();
+                    }
+                }catch(InvalidOperationException)
+                {
+                    // 列出进程后已退出的进程
                 }
             }
             DownThread = new Thread(download);
