@@ -155,6 +155,8 @@ namespace AutoUpdate
                             }
 
                             fileName = directoryPath + entry.Name.Replace("/",@"\");
+                            if(!Path.GetFullPath(fileName).StartsWith(Path.GetFullPath(directoryPath),StringComparison.Ordinal))
+                                throw new IOException(entry.Name + " is outside " + directoryPath);
                             if(!Directory.Exists(fileName.Substring(0,fileName.LastIndexOf(@"\"))))
                             {
                                 Directory.CreateDirectory(fileName.Substring(0,fileName.LastIndexOf(@"\")));
