@@ -4,10 +4,10 @@
 It serves the files of FOLDER by the path of the URL asked for, on a loopback port, and prints that port.
 AutoUpdate reaches it as its proxy (http_proxy=http://127.0.0.1:PORT), which is asked with the whole URL.
 
-    update_server.py FOLDER [PORT] [hold]
+    update_server.py FOLDER [PORT] [hold|cut]
 
 PORT 0, the default, takes a free port. With hold, it sends the headers and half of a file,
-and holds the rest back until it is stopped.
+and holds the rest back until it is stopped; with cut, it closes the connection after that half.
 """
 import os
 import sys
@@ -27,10 +27,12 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(200)
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
-        if "hold" in sys.argv[3:]:
+        if sys.argv[3:]:
             self.wfile.write(data[:len(data) // 2])
             self.wfile.flush()
-            threading.Event().wait()
+            if "hold" in sys.argv[3:]:
+                threading.Event().wait()
+            return
         self.wfile.write(data)
 
 

@@ -94,6 +94,8 @@ namespace AutoUpdate
                                     if(0 >= downByte)
                                         break;
                                 }
+                                if(fs.Length != httpResponse.ContentLength)
+                                    throw new IOException("The download of " + fileUrl + " ended early.");
                                 ns.Dispose();
                                 ns.Close();
                             }
@@ -102,6 +104,9 @@ namespace AutoUpdate
                         }
                     }catch
                     {
+                        // 不解压不完整的文件
+                        DeleteFile(fileSaveLocation);
+                        throw;
                     }
                     httpResponse.Close();
                 }
@@ -128,9 +133,17 @@ namespace AutoUpdate
                         }
                     }
                     System.Windows.Forms.Application.Exit();
+                }else
+                {
+                    throw new InvalidDataException(fileSaveLocation + " could not be unpacked.");
                 }
-            }catch(Exception)
+            }catch(ThreadAbortException)
             {
+                // 关闭窗体时停止的下载
+            }catch(Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show((System.Globalization.CultureInfo.InstalledUICulture.Name == "zh-CN" ? "升级失败! " : "Update has failed! ") + ex.Message);
+                System.Windows.Forms.Application.Exit();
             }
         }
 

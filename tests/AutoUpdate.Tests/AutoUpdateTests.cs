@@ -81,16 +81,18 @@ namespace AutoUpdate.Tests
             Assert.True(WaitForFile(Path.Combine(dir, "Emaillens.exe.started")));
         }
 
-        [Fact]
-        public void AnEditionTheHostLacksChangesNothingAndTheWindowStillCloses()
+        // 主机没有的版本, 与下载到一半断开的连接
+        [Theory]
+        [InlineData("91", "")]
+        [InlineData("90-1", "cut")]
+        public void AFailedDownloadChangesNothingAndTheUpdaterSaysSoAndEndsOnOk(string edition, string mode)
         {
             string[] before = Directory.GetFileSystemEntries(dir);
-            Process updater = Start("91", StartHost(""));
-            Assert.True(WaitForWindow("Update"));
-            Thread.Sleep(3000);
-            Assert.NotEqual(0, Run("xdotool", "search --name ^OK$", null));
+            Process updater = Start(edition, StartHost(mode));
+            Assert.True(WaitForWindow("OK"));
             Assert.Equal(before, Directory.GetFileSystemEntries(dir));
-            CloseWindow(updater);
+            Run("xdotool", "key Return", null);
+            Assert.True(updater.WaitForExit(30000));
         }
 
         [Fact]
