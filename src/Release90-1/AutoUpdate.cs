@@ -65,13 +65,19 @@ namespace AutoUpdate
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(fileUrl);
                 httpRequest.Timeout = 30000000;
                 httpRequest.Method = "GET";
-                this.panel1.Visible = true;
-                this.progressBar2.Maximum = 0;
-                this.progressBar2.Value = 0;
+                this.Invoke((System.Windows.Forms.MethodInvoker)delegate
+                {
+                    this.panel1.Visible = true;
+                    this.progressBar2.Maximum = 0;
+                    this.progressBar2.Value = 0;
+                });
                 using(HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                 {
-                    if(this.progressBar2.Maximum == 0)
-                        this.progressBar2.Maximum = (int)httpResponse.ContentLength;
+                    this.Invoke((System.Windows.Forms.MethodInvoker)delegate
+                    {
+                        if(this.progressBar2.Maximum == 0)
+                            this.progressBar2.Maximum = (int)httpResponse.ContentLength;
+                    });
                     byte[] bufferbyte = new byte[10240];
                     try
                     {
@@ -87,10 +93,13 @@ namespace AutoUpdate
                                     {
                                         fs.Write(bufferbyte,0,downByte);
                                     }
-                                    if(this.progressBar2.Value +10240 <= this.progressBar2.Maximum)
-                                        this.progressBar2.Value += 10240;
-                                    else
-                                        this.progressBar2.Value = this.progressBar2.Maximum;
+                                    this.Invoke((System.Windows.Forms.MethodInvoker)delegate
+                                    {
+                                        if(this.progressBar2.Value +10240 <= this.progressBar2.Maximum)
+                                            this.progressBar2.Value += 10240;
+                                        else
+                                            this.progressBar2.Value = this.progressBar2.Maximum;
+                                    });
                                     if(0 >= downByte)
                                         break;
                                 }
