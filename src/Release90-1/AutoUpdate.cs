@@ -95,8 +95,8 @@ namespace AutoUpdate
                                     }
                                     this.Invoke((System.Windows.Forms.MethodInvoker)delegate
                                     {
-                                        if(this.progressBar2.Value +10240 <= this.progressBar2.Maximum)
-                                            this.progressBar2.Value += 10240;
+                                        if(this.progressBar2.Value +bufferbyte.Length <= this.progressBar2.Maximum)
+                                            this.progressBar2.Value += bufferbyte.Length;
                                         else
                                             this.progressBar2.Value = this.progressBar2.Maximum;
                                     });
